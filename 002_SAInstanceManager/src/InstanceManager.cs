@@ -14,14 +14,16 @@ namespace SAInstanceManager
         Debug = 1,
         Info,
         Warn,
-        Error
+        Error,
+        Success
     }
 
     public enum LogCategory
     {
         FileLog = 0,
         EventLog,
-        Both
+        Both,
+        Notification
     }
 
     /// <summary>
