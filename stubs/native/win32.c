@@ -73,23 +73,23 @@ int ProcessIdToSessionId(DWORD pid, DWORD *sessionId)
     return 1;
 }
 
-handle_t *CreateEvent(void *securityAttributes, int manualReset, int initialState, const char *name)
-{
-    handle_t *h = new_handle(HANDLE_EVENT, 0);
-    event_path(name, h->path, sizeof h->path);
-    if (initialState)
-        fclose(fopen(h->path, "w"));
-    else
-        unlink(h->path);
-    return h;
-}
-
 int SetEvent(handle_t *h)
 {
     FILE *f = (h && h->kind == HANDLE_EVENT) ? fopen(h->path, "w") : NULL;
     if (!f) { errno = ERROR_INVALID_HANDLE; return 0; }
     fclose(f);
     return 1;
+}
+
+handle_t *CreateEvent(void *securityAttributes, int manualReset, int initialState, const char *name)
+{
+    handle_t *h = new_handle(HANDLE_EVENT, 0);
+    event_path(name, h->path, sizeof h->path);
+    if (initialState)
+        SetEvent(h);
+    else
+        unlink(h->path);
+    return h;
 }
 
 /* Paths here have no 8.3 form: the short path is the path itself. */
