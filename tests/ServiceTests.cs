@@ -162,9 +162,11 @@ namespace Tests
             Agents()[0].Key.Kill();
 
             object manager = typeof(SAService).GetField("mInstanceManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            // A timed sweep that listed the session would have Run start its agent at once, as
+            // mIsFirstRun still holds.
             typeof(InstanceManager).GetMethod("MaintainScreenAgentsInAllOpenSessions", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { false });
-            List<SessionInfo> listed = (List<SessionInfo>)typeof(InstanceManager).GetField("mSessionsWithoutSA", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
-            Assert.Empty(listed);
+            Thread.Sleep(1000);
+            Assert.Empty(AgentSessions());
             service.StopService();
         }
 
@@ -173,6 +175,8 @@ namespace Tests
         {
             Settings("508", false);
             service.StartService();
+            // Logged on once the first sweep, which would start the agent too, has found no session.
+            Thread.Sleep(1000);
             LogOn(1, 2);
 
             service.SessionChange(SessionChangeReason.SessionLogon, 1);
