@@ -103,8 +103,9 @@ namespace InstallClassVideo
 
                 // A trailing ';' is added first so that the stored value stays ';'-terminated
                 // after the new folder is put in front. For example, "C:\A;C:\B" is stored as
-                // "<targetDir>;C:\A;C:\B;".
-                string path = regSys.GetValue("Path").ToString();
+                // "<targetDir>;C:\A;C:\B;". PATH is read unexpanded and written back as REG_EXPAND_SZ,
+                // so entries such as %SystemRoot% keep working.
+                string path = regSys.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames).ToString();
                 if (!path.EndsWith(";"))
                 {
                     path += ";";
@@ -115,7 +116,7 @@ namespace InstallClassVideo
                 // "C:\Codec\" count as different entries.
                 if (!(pathArray.Contains(targetDir)))
                 {
-                    regSys.SetValue("Path", (targetDir + ";" + path));
+                    regSys.SetValue("Path", (targetDir + ";" + path), RegistryValueKind.ExpandString);
                     int retCode;
                     // The broadcast tells running programs to reload the environment.
                     // SMTO_ABORTIFHUNG with a 5000 ms timeout per window keeps a hung window from
@@ -128,6 +129,7 @@ namespace InstallClassVideo
                                     5000,
                                     out retCode);
                 }
+                regSys.Close();
 
                 // The trailing backslash is trimmed only after PATH has been written, so PATH gets
                 // the folder as passed and the registry value gets it trimmed. For example,
@@ -153,9 +155,6 @@ namespace InstallClassVideo
                     targetDir = shortPath.ToString();
 
                     StringCollection autoexecLines = ReadStringsFromFile(AUTOEXEC_PATH);
-                    // The old file is deleted before being rewritten from the lines held in
-                    // memory.
-                    File.Delete(AUTOEXEC_PATH);
 
                     bool foundPath = false;
 
@@ -217,7 +216,7 @@ namespace InstallClassVideo
                 RegistryKey regSys = null;
                 regSys = Registry.LocalMachine.OpenSubKey(ENVIRONMENT_REGKEY, true);
 
-                string path = regSys.GetValue("Path").ToString();
+                string path = regSys.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames).ToString();
                 ArrayList pathArray = new ArrayList(path.Split(';'));
                 // Only an exact match is removed. The rebuild drops empty entries and ends every
                 // entry with ';'. For example, "C:\Codec;C:\A;;C:\B" becomes "C:\A;C:\B;".
@@ -235,7 +234,7 @@ namespace InstallClassVideo
                         }
                     }
 
-                    regSys.SetValue("Path", path);
+                    regSys.SetValue("Path", path, RegistryValueKind.ExpandString);
                     int retCode;
                     EnvironmentUtil.SendMessageTimeout((IntPtr)HWND_BROADCAST,
                                     WM_SETTINGCHANGE,
@@ -245,6 +244,7 @@ namespace InstallClassVideo
                                     5000,
                                     out retCode);
                 }
+                regSys.Close();
 
                 try
                 {
@@ -254,7 +254,10 @@ namespace InstallClassVideo
                     // The key tree is deleted only if it opens. Failures are traced, not thrown,
                     // so uninstall goes on to file cleanup.
                     if (parameters != null)
+                    {
+                        parameters.Close();
                         Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(VideoCodecPackRegistryToDelete);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -292,7 +295,6 @@ namespace InstallClassVideo
                     // The file is rewritten only when a line changed.
                     if (foundPath)
                     {
-                        File.Delete(AUTOEXEC_PATH);
                         CreateFileFromStrings(AUTOEXEC_PATH, autoexecLines);
                     }
                 }
@@ -318,9 +320,14 @@ namespace InstallClassVideo
             return strings;
         }
 
+        /// <summary>
+        /// The lines are written to a file beside the old one, which is replaced only once they are
+        /// all written, so a failed write leaves the old file as it was.
+        /// </summary>
         private void CreateFileFromStrings(string sFilePath, StringCollection strings)
         {
-            using (StreamWriter sw = File.CreateText(sFilePath))
+            string tempPath = sFilePath + ".tmp";
+            using (StreamWriter sw = File.CreateText(tempPath))
             {
                 for (int i = 0; i < strings.Count; i++)
                 {
@@ -330,6 +337,8 @@ namespace InstallClassVideo
                 sw.Flush();
                 sw.Close();
             }
+            File.Delete(sFilePath);
+            File.Move(tempPath, sFilePath);
         }
 
         /// <summary>

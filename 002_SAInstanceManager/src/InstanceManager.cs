@@ -188,11 +188,12 @@ namespace SAInstanceManager
                 sessionsToStartSA.Clear();
             }
 
-            // The flag is cleared after finalizing, so later WriteLog calls skip the native log.
+            // The flag is cleared before finalizing, so WriteLog calls on other threads skip the
+            // native log from then on.
             if (mLogInitialized)
             {
-                xlsFinalize();
                 mLogInitialized = false;
+                xlsFinalize();
             }
 
 
