@@ -6,9 +6,9 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 native="$root/stubs/native/bin"
-bin="$root/003_ScreenAgentSvc/bin/Release/net48"
+bin="$root/ScreenAgentSvc/bin/Release/net48"
 make -s -C "$root/stubs/native"
-dotnet build "$root/003_ScreenAgentSvc/ScreenAgentSvc.csproj" -c Release -nologo -v q
+dotnet build "$root/ScreenAgentSvc/ScreenAgentSvc.csproj" -c Release -nologo -v q
 cp "$native/SaSession.exe" "$bin/"
 export WTS_SESSIONS_FILE="${WTS_SESSIONS_FILE:-$PWD/sessions}"
 export XLS_LOG_FILE="${XLS_LOG_FILE:-$PWD/ScreenAgentSvc.log}"
