@@ -83,7 +83,7 @@ namespace InstallClassVideo
         private void InitializeComponent()
         {
             //
-            // PlaybakIns
+            // PlaybackIns
             //
             this.components = new System.ComponentModel.Container();
         }
@@ -98,8 +98,7 @@ namespace InstallClassVideo
             // NT-based systems keep PATH in the registry; other platforms use Autoexec.bat.
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                RegistryKey regSys = null;
-                regSys = Registry.LocalMachine.OpenSubKey(ENVIRONMENT_REGKEY, true);
+                RegistryKey regSys = Registry.LocalMachine.OpenSubKey(ENVIRONMENT_REGKEY, true);
 
                 // A trailing ';' is added first so that the stored value stays ';'-terminated
                 // after the new folder is put in front. For example, "C:\A;C:\B" is stored as
@@ -146,11 +145,10 @@ namespace InstallClassVideo
 
                 if (File.Exists(AUTOEXEC_PATH))
                 {
-                    Int32 currentCount;
                     StringBuilder shortPath = new StringBuilder(MAX_PATH);
                     // Autoexec.bat gets the short 8.3 form of the folder. The buffer holds
                     // MAX_PATH (260) characters.
-                    currentCount = GetShortPathName(targetDir, shortPath, shortPath.Capacity);
+                    GetShortPathName(targetDir, shortPath, shortPath.Capacity);
 
                     targetDir = shortPath.ToString();
 
@@ -194,11 +192,10 @@ namespace InstallClassVideo
             {
                 System.Reflection.Assembly ExeAssembly = System.Reflection.Assembly.GetExecutingAssembly();
                 System.Diagnostics.FileVersionInfo vi = System.Diagnostics.FileVersionInfo.GetVersionInfo(ExeAssembly.Location);
-                int majorVersion = vi.FileMajorPart;
                 // The version shown is "major.minor" from the assembly's file version.
-                string version = majorVersion.ToString() + "." + vi.FileMinorPart.ToString();
+                string version = vi.FileMajorPart.ToString() + "." + vi.FileMinorPart.ToString();
                 MessageBox.Show("If the Fabrikam Applications Suite is currently open, you must manually logout and close the browser. Then open the browser and login again.",
-                                    "Fabrikam Interaction Platform Release " + version.ToString() + " - Video Codec Pack",
+                                    "Fabrikam Interaction Platform Release " + version + " - Video Codec Pack",
                                     MessageBoxButtons.OK,
                                         MessageBoxIcon.Exclamation);
             }
@@ -213,8 +210,7 @@ namespace InstallClassVideo
             base.Uninstall(savedState);
             if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                RegistryKey regSys = null;
-                regSys = Registry.LocalMachine.OpenSubKey(ENVIRONMENT_REGKEY, true);
+                RegistryKey regSys = Registry.LocalMachine.OpenSubKey(ENVIRONMENT_REGKEY, true);
 
                 string path = regSys.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames).ToString();
                 ArrayList pathArray = new ArrayList(path.Split(';'));
@@ -248,8 +244,7 @@ namespace InstallClassVideo
 
                 try
                 {
-                    RegistryKey parameters = null;
-                    parameters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(VideoCodecPackRegistryToDelete, true);
+                    RegistryKey parameters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(VideoCodecPackRegistryToDelete, true);
 
                     // The key tree is deleted only if it opens. Failures are traced, not thrown,
                     // so uninstall goes on to file cleanup.
@@ -268,9 +263,8 @@ namespace InstallClassVideo
             {
                 if (File.Exists(AUTOEXEC_PATH))
                 {
-                    Int32 currentCount;
                     StringBuilder shortPath = new StringBuilder(MAX_PATH);
-                    currentCount = GetShortPathName(targetDir, shortPath, shortPath.Capacity);
+                    GetShortPathName(targetDir, shortPath, shortPath.Capacity);
 
                     targetDir = shortPath.ToString();
 
@@ -348,7 +342,7 @@ namespace InstallClassVideo
         /// </summary>
         private void DeleteFolder(string path)
         {
-            string action = "LogSysSrv";
+            string processName = "LogSysSrv";
             try
             {
                 DeleteLogSysFiles(path);
@@ -360,7 +354,7 @@ namespace InstallClassVideo
 
                 try
                 {
-                    System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(action);
+                    System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName);
                     if (processes[0] != null)
                     {
                         processes[0].Kill();
