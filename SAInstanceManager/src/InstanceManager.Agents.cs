@@ -241,7 +241,7 @@ namespace SAInstanceManager
                     Monitor.Enter(mLock);
                     try
                     {
-                        if (!GetIsSARunningInCurrentSession(sessionInfo.SessionID))
+                        if (!GetIsSARunningInSession(sessionInfo.SessionID))
                         {
                             int fndIt = FindElement(sessionInfo.SessionID);
                             if (fndIt == -1)
@@ -272,7 +272,7 @@ namespace SAInstanceManager
             }
         }
 
-        private bool GetIsSARunningInCurrentSession(int sessionId)
+        private bool GetIsSARunningInSession(int sessionId)
         {
             foreach (Process process in Process.GetProcessesByName(ScreenAgentProcessName))
             {

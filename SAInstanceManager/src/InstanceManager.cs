@@ -234,7 +234,7 @@ namespace SAInstanceManager
                     Monitor.Enter(mLock);
                     try
                     {
-                        bool isSARunning = GetIsSARunningInCurrentSession(changeDescription.SessionId);
+                        bool isSARunning = GetIsSARunningInSession(changeDescription.SessionId);
                         if (!isSARunning)
                         {
                             int fndIt = this.FindElement(changeDescription.SessionId);

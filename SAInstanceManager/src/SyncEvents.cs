@@ -15,7 +15,7 @@ namespace SAInstanceManager
 
             // Order is the contract: WaitAny reports index 0 for a new item and 1 for exit, and
             // Run stops only on 1.
-            mEventsArray = new WaitHandle[1 + 1];
+            mEventsArray = new WaitHandle[2];
             mEventsArray[0] = mNewItemEvent;
             mEventsArray[1] = mExitThreadEvent;
 

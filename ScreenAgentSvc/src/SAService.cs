@@ -107,7 +107,7 @@ namespace ScreenAgentSvc
             }
             catch (Exception e)
             {
-                InstanceManager.WriteLog("ScreenAgentSvc::OnSessionChange", LogLevel.Error, String.Format("Error while handling session change (Change Reason: {0}, Exception: {1}).", changeDescription.Reason.ToString(), e.Message), LogCategory.Notification);
+                InstanceManager.WriteLog("ScreenAgentSvc::OnSessionChange", LogLevel.Error, String.Format("Error while handling session change (Change Reason: {0}, Exception: {1}).", changeDescription.Reason, e.Message), LogCategory.Notification);
             }
         }
 

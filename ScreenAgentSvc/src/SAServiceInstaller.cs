@@ -34,7 +34,7 @@ namespace ScreenAgentSvc
             this.serviceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             this.serviceInstaller = new System.ServiceProcess.ServiceInstaller();
 
-            // ServiceProccessInstaller
+            // ServiceProcessInstaller
             //
             this.serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
             this.serviceProcessInstaller.Password = null;
@@ -46,7 +46,7 @@ namespace ScreenAgentSvc
             this.serviceInstaller.ServiceName = "ScreenAgentService";
             this.serviceInstaller.ServicesDependedOn = new string[] { "TermService" };
             this.serviceInstaller.StartType = ServiceStartMode.Automatic;
-            this.serviceInstaller.AfterInstall += new InstallEventHandler(serviceInstaller1_AfterInstall);
+            this.serviceInstaller.AfterInstall += new InstallEventHandler(serviceInstaller_AfterInstall);
 
             // Installers
             //
@@ -59,7 +59,7 @@ namespace ScreenAgentSvc
             InitializeComponent();
         }
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
         }
     }
